@@ -18,7 +18,7 @@ namespace SpareClient {
         /// Buttons are always 30 px high; primary ones use the brand colour with white text, others
         /// a pale grey-blue.
         /// </summary>
-        public static Button Btn(string text, int x, int y, int w, bool primary) {
+        public static Button Btn(string text, int x, int y, int w, bool primary = false) {
             Button b = new Button();
             b.Text = text;
             b.Location = new Point(x, y);
@@ -36,11 +36,11 @@ namespace SpareClient {
             }
             return b;
         }
-        public static Label Lbl(string t, int x, int y, int w, int h, Color c, bool bold) {
+        public static Label Lbl(string t, int x, int y, int w, int h, Color c, bool bold = false) {
             // AutoSize is off so the given width and height hold and longer text is clipped.
             return new Label { Text = t, Location = new Point(x, y), Size = new Size(w, h), ForeColor = c, TextAlign = ContentAlignment.MiddleLeft, Font = bold ? FB : F, AutoSize = false };
         }
-        public static TextBox Txt(int x, int y, int w, string text) {
+        public static TextBox Txt(int x, int y, int w, string text = "") {
             // A null initial text becomes an empty box.
             return new TextBox { Location = new Point(x, y), Width = w, Font = F, Text = text ?? "" };
         }
