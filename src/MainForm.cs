@@ -154,9 +154,9 @@ namespace SpareClient
 
             Controls.Add(tabs);
             Controls.Add(top);
-            // The top bar is brought in front so it docks first and the tab control fills only the
-            // remaining space.
-            top.BringToFront();
+            // Controls dock in reverse z-order, so the tab control is brought in front to dock last
+            // and fill only the space the top bar leaves.
+            tabs.BringToFront();
 
             timer = new System.Windows.Forms.Timer();
             timer.Interval = 5000;
@@ -303,7 +303,7 @@ namespace SpareClient
             lblCount = Ui.Lbl("", 740, 8, 420, 26, Color.Gray);
             toolbar.Controls.Add(lblCount);
             pgParts.Controls.Add(toolbar);
-            toolbar.BringToFront();
+            partGrid.BringToFront();
         }
 
         // ------------------------------------------------------------------
@@ -354,7 +354,7 @@ namespace SpareClient
             lblLogInfo = Ui.Lbl("", 536, 8, 600, 26, Color.Gray);
             toolbar.Controls.Add(lblLogInfo);
             pgLogs.Controls.Add(toolbar);
-            toolbar.BringToFront();
+            logGrid.BringToFront();
         }
 
         // ------------------------------------------------------------------
@@ -400,7 +400,7 @@ namespace SpareClient
             var lblTip = Ui.Lbl("账号只能由管理员创建；忘记密码可由管理员在“编辑账号”里重置。", 300, 8, 700, 26, Color.Gray);
             toolbar.Controls.Add(lblTip);
             pgAdmin.Controls.Add(toolbar);
-            toolbar.BringToFront();
+            userGrid.BringToFront();
         }
 
         // ------------------------------------------------------------------
