@@ -12,12 +12,12 @@ namespace SpareClient
         [STAThread]
         static int Main(string[] args)
         {
-            // --selftest：无界面自检
-            if (args.Length > 0 && args[0] == "--selftest") return SelfTest(args);
-
             // Config is loaded before any form is built, because LoginForm reads the stored server
             // and last user in its constructor.
             Cfg.Load();
+            // --selftest：无界面自检
+            if (args.Length > 0 && args[0] == "--selftest") return SelfTest(args);
+
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // --auto server u p：跳过登录窗口
