@@ -293,14 +293,18 @@ namespace SpareClient
             var btnNew = Ui.Btn("新增", 654, 8, 64);
             btnNew.Click += (s, e) => OpenPartForm(null);
             toolbar.Controls.Add(btnNew);
+            var btnDel = Ui.Btn("删除", 724, 8, 64);
+            btnDel.Click += (s, e) => DoDelPart(SelectedPart());
+            toolbar.Controls.Add(btnDel);
             if (!isAdmin)
             {
                 btnIn.Visible = false;
                 btnEdit.Visible = false;
                 btnNew.Visible = false;
+                btnDel.Visible = false;
             }
 
-            lblCount = Ui.Lbl("", 740, 8, 420, 26, Color.Gray);
+            lblCount = Ui.Lbl("", 810, 8, 420, 26, Color.Gray);
             toolbar.Controls.Add(lblCount);
             pgParts.Controls.Add(toolbar);
             partGrid.BringToFront();
@@ -647,6 +651,19 @@ namespace SpareClient
                 }
                 catch (Exception ex) { Ui.Warn(ex.Message); }
             }
+        }
+
+        private void DoDelPart(Part p)
+        {
+            if (p == null) { Ui.Warn("请先在列表中选择一个备件"); return; }
+            if (MessageBox.Show(this, "确定删除备件 " + p.part + "（" + p.spec + "）？", "确认删除", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            try
+            {
+                var r = api.PartDel(p.id);
+                if (r.ok) Ui.Info(r.msg ?? "已删除"); else Ui.Warn(r.msg ?? "删除失败");
+                SyncTick();
+            }
+            catch (Exception ex) { Ui.Warn(ex.Message); }
         }
 
         private void LoadLogs(bool force)
