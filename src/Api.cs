@@ -31,15 +31,16 @@ namespace SpareClient {
             req.UserAgent = "SparePartsDesktop/1.0";
             // Each request opens a fresh connection.
             req.KeepAlive = false;
-            if (body != null) {
-                byte[] data = Encoding.UTF8.GetBytes(js.Serialize(body));
-                req.ContentType = "application/json; charset=utf-8";
-                // ContentLength must be set before the request stream is opened, and must be the
-                // byte count, not the character count, for non-ASCII text.
-                req.ContentLength = data.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
-            }
             try {
+                // Opening the request stream connects, so it is inside the try as well.
+                if (body != null) {
+                    byte[] data = Encoding.UTF8.GetBytes(js.Serialize(body));
+                    req.ContentType = "application/json; charset=utf-8";
+                    // ContentLength must be set before the request stream is opened, and must be the
+                    // byte count, not the character count, for non-ASCII text.
+                    req.ContentLength = data.Length;
+                    using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+                }
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
                     using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return r.ReadToEnd();
                 }
