@@ -50,7 +50,7 @@ namespace SpareServer {
             Dictionary<string, object> d = Args(c.Request);
             if (path == "/api/login") {
                 UserRow row = users.FirstOrDefault(x => x.u == Str(d, "u"));
-                if (row == null || pwds[row.u] != Str(d, "p")) return Reply(false, "账号或密码错误");
+                if (row == null || pwds[row.u] != Str(d, "p")) return Reply(false, "账号或密码不正确");
                 if (!row.active) return Reply(false, "账号已停用");
                 string id = Guid.NewGuid().ToString("N");
                 sessions[id] = row.u;
