@@ -7,7 +7,7 @@ namespace SpareClient.Tests {
     public class LoginTests {
         static string Ini { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client.ini"); } }
 
-        // Fills the login window's boxes and presses 登录; returns the form and its message.
+        // Fills the login window's boxes and presses 登录; returns its message.
         static string Login(LoginForm f, string server, string user, string pwd) {
             R.Get<TextBox>(f, "txtServer").Text = server;
             R.Get<TextBox>(f, "txtUser").Text = user;
@@ -31,13 +31,14 @@ namespace SpareClient.Tests {
                 Assert.Equal("账号或密码不正确", Login(s.Url, "admin", "bad"));
                 Assert.Equal("kept", Cfg.Server);
 
-                var f = new LoginForm();
-                // host:port gets http://; the trailing slash is cut before saving.
-                Login(f, s.Url.Substring("http://".Length) + "/", " user1 ", "123456");
-                Assert.Equal(DialogResult.OK, f.DialogResult);
-                Assert.Equal("user1", f.Account);
-                Assert.Equal("user", f.Role);
-                Assert.True(f.Api.Parts().ok);
+                using (var f = new LoginForm()) {
+                    // host:port gets http://; the trailing slash is cut before saving.
+                    Login(f, s.Url.Substring("http://".Length) + "/", " user1 ", "123456");
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                    Assert.Equal("user1", f.Account);
+                    Assert.Equal("user", f.Role);
+                    Assert.True(f.Api.Parts().ok);
+                }
                 Cfg.Server = Cfg.LastUser = "";
                 Cfg.Load();
                 Assert.Equal(s.Url, Cfg.Server);
