@@ -425,9 +425,7 @@ namespace SpareClient
                 var pr = api.Parts();
                 if (pr.ok && pr.parts != null)
                 {
-                    // The signature covers only id, stock, warn, part and spec, so a change
-                    // confined to component, location, cat or note does not trigger a redraw until
-                    // one of these fields also changes.
+                    // The signature covers every shown field, so an edit to any of them redraws.
                     string sig = Sig(pr.parts);
                     // The grid is rebuilt only when the signature differs, so the five-second
                     // refresh keeps the user's scroll position, selection and in-progress
@@ -466,7 +464,7 @@ namespace SpareClient
             for (int i = 0; i < list.Count; i++)
             {
                 var p = list[i];
-                sb.Append(p.id).Append(':').Append(p.stock).Append(':').Append(p.warn).Append(':').Append(p.part).Append(':').Append(p.spec).Append('|');
+                sb.Append(p.id).Append(':').Append(p.stock).Append(':').Append(p.warn).Append(':').Append(p.part).Append(':').Append(p.spec).Append(':').Append(p.component).Append(':').Append(p.location).Append(':').Append(p.cat).Append(':').Append(p.note).Append('|');
             }
             return sb.ToString();
         }

@@ -141,6 +141,15 @@ namespace SpareClient.Tests {
                 Assert.Equal(new[] { "9" }, R.Column(grid, "stock"));
                 Assert.Equal(new[] { "换新" }, R.Column(grid, "note"));
                 Assert.Equal(new[] { "6205" }, R.Column(grid, "spec"));
+
+                // An edit of the category alone reaches the list too.
+                using (var pf = new PartForm(a.Parts().parts.Single())) {
+                    R.Get<TextBox>(pf, "tCat").Text = "机械";
+                    R.Call(pf, "Save");
+                    Assert.True(a.PartSave(pf.Data).ok);
+                }
+                R.Call(f, "SyncTick");
+                Assert.Equal(new[] { "机械" }, R.Column(grid, "cat"));
             }
         }
 
