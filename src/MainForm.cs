@@ -541,9 +541,10 @@ namespace SpareClient
                 cmbCat.Items.Clear();
                 cmbCat.Items.AddRange(cats.ToArray());
                 // The previously chosen category is restored by name; if it vanished from the data
-                // the filter falls back to "all".
+                // the filter falls back to "all", which the pass fired by this selection has drawn.
                 int idx = cur == "" ? 0 : cats.IndexOf(cur);
                 cmbCat.SelectedIndex = idx < 0 ? 0 : idx;
+                if (idx < 0) return;
             }
 
             // 保存滚动位置与当前选中
