@@ -112,7 +112,7 @@ namespace SpareClient
 
             Label lblT = new Label();
             lblT.Text = "📦 示范机械厂备件管理系统";
-            lblT.Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold);
+            lblT.Font = Ui.Title;
             lblT.ForeColor = Ui.Primary;
             lblT.AutoSize = false; lblT.Size = new Size(380, 38);
             lblT.Location = new Point(28, 24); lblT.TextAlign = ContentAlignment.MiddleLeft;
