@@ -164,8 +164,8 @@ namespace SpareClient
             btnLogin.Enabled = false; lblErr.Text = "正在连接服务器..."; this.Cursor = Cursors.WaitCursor;
             try
             {
-                Api nw = new Api(server);
-                Resp r = nw.Login(user, pwd);
+                Api api = new Api(server);
+                Resp r = api.Login(user, pwd);
                 if (!r.ok)
                 {
                     lblErr.Text = r.msg ?? "账号或密码错误";
@@ -177,7 +177,7 @@ namespace SpareClient
                 Cfg.Server = server.TrimEnd('/'); Cfg.LastUser = user; Cfg.Save();
                 // When the server leaves fields null, fall back to the typed account and the
                 // "user" role so MainForm never receives null strings.
-                this.Api = nw; DisplayName = r.name ?? user; Role = r.role ?? "user"; Account = r.u ?? user;
+                this.Api = api; DisplayName = r.name ?? user; Role = r.role ?? "user"; Account = r.u ?? user;
                 DialogResult = DialogResult.OK; Close();
             }
             catch (Exception ex) { lblErr.Text = ex.Message; }
